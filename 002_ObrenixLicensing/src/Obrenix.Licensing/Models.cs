@@ -11,7 +11,7 @@ public sealed record DecodedKey(
     IReadOnlyList<ushort> Products)
 {
     public bool IsSpinOff => Version == 3;
-    public bool IsCommercial => Kind is KeyKind.Term or KeyKind.Perpetual;
+    public bool IsCommercial => Kind is KeyKind.Machine or KeyKind.Site;
     public bool IsMachineBound => Kind is not KeyKind.Site;
 
     /// <summary>True when this key unlocks the supplied product.</summary>

@@ -147,11 +147,11 @@ public sealed class ProductLicense
         {
             var message = $"The {TrialDays}-day free trial of {name} has ended. This PC is joined to {domainName}, so it needs a commercial licence "
                 + $"(Machine ID {machineId}): {buyUrl}";
-            return new ProductLicenseStatus(_product, ProductLicenseState.BlockedDomain, message, machineId,
+            return new ProductLicenseStatus(_product, ProductLicenseState.CommercialRequired, message, machineId,
                 true, domainName, null, 0, null, buyUrl);
         }
         var blocked = $"The {TrialDays}-day free trial of {name} has ended. Buy a licence for this PC (Machine ID {machineId}): {buyUrl}";
-        return new ProductLicenseStatus(_product, ProductLicenseState.Blocked, blocked, machineId,
+        return new ProductLicenseStatus(_product, ProductLicenseState.TrialEnded, blocked, machineId,
             false, domainName, null, 0, null, buyUrl);
     }
 
