@@ -105,7 +105,7 @@ public static class Registrar
 
         foreach ((ServerSpec spec, JsonObject entry) in entries)
         {
-            IReadOnlyList<ServerEdit> specEdits = spec.Edits(servers, entry, out string? note);
+            IReadOnlyList<ServerEdit>? specEdits = spec.Edits(servers, entry, out string? note);
 
             if (note is not null)
                 notes.Add(note);
@@ -200,7 +200,7 @@ public static class Registrar
               + (settings.Count > 0 ? " and these settings: " + string.Join(", ", settings) + "." : ".");
 
         return new ConfigResult(
-            path, kind, RegisterStatus.Rebuilt,
+            path, kind, RegisterStatus.Repaired,
             $"The file was not valid JSON. Rebuilt it with {string.Join(", ", names.Select(n => "\"" + n + "\""))}. {recoveredText} The original is in the backup."
             + notes,
             backup, names);
@@ -248,6 +248,24 @@ public static class Registrar
 /// <summary>A server to register and the folder it is installed in.</summary>
 public sealed record ServerInstall(Product Product, string Folder);
 
+/// <summary>What a registration did: one result per settings file, and the servers that could not be registered.</summary>
+public sealed class RegisterReport
+{
+    public List<ConfigResult> Configs { get; } = [];
+
+    public List<string> ServerProblems { get; } = [];
+}
+
+/// <summary>What a registration did with one settings file.</summary>
+/// <param name="Backup">The copy of the file made before it was changed, if one was.</param>
+/// <param name="Names">The entries written.</param>
+public sealed record ConfigResult(
+    string Path, ConfigKind Kind, RegisterStatus Status, string Message, string? Backup, IReadOnlyList<string> Names);
+
+/// <summary>What the user is asked before a broken Claude Code file is rebuilt from what could be recovered of it.</summary>
+public sealed record ClaudeCodeRebuildQuestion(
+    string Path, string Backup, IReadOnlyList<string> Servers, IReadOnlyList<string> Settings);
+
 /// <summary>What the registrar does for one of the servers and how they are written down in the file.</summary>
 public abstract class ServerSpec
 {
@@ -274,8 +292,8 @@ public abstract class ServerSpec
     /// The edits that put <paramref name="entry"/> among <paramref name="servers"/>; <paramref name="note"/>
     /// says what was left alone, when anything was.
     /// </summary>
-    public virtual IReadOnlyList<ServerEdit> Edits(
-        JsonObject servers, JsonObject entry, out string? note)
+    public virtual IReadOnlyList<ServerEdit>? Edits(
+        JsonObject? servers, JsonObject entry, out string? note)
     {
         note = null;
         return [new ServerEdit(Name, entry)];

@@ -9,6 +9,10 @@ using System.Text.Json.Nodes;
 
 namespace Obrenix.McpRegister;
 
+/// <summary>One change to the `mcpServers` object: the entry under <paramref name="Name"/> set to
+/// <paramref name="Value"/>, or removed when it is null.</summary>
+public sealed record ServerEdit(string Name, JsonNode? Value);
+
 /// <summary>
 /// Edits MCP config files without reformatting what the user wrote.
 ///
