@@ -53,9 +53,10 @@ public static class Program
     private static bool Confirm(ClaudeCodeRebuildQuestion question)
     {
         Console.WriteLine($"{question.Path} is not valid JSON. A backup of it is in {question.Backup}.");
-        Console.WriteLine("Recovered MCP servers: " + string.Join(", ", question.Servers)
-            + "; recovered settings: " + string.Join(", ", question.Settings) + ".");
+        Console.WriteLine($"Recovered MCP servers: {List(question.Servers)}; recovered settings: {List(question.Settings)}.");
         Console.Write("Rebuild it from what was recovered? [y/N] ");
         return Console.ReadLine()?.Trim().ToLowerInvariant() is "y" or "yes";
+
+        static string List(IReadOnlyList<string> names) => names.Count > 0 ? string.Join(", ", names) : "none";
     }
 }
