@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Text;
 using Obrenix.Licensing;
 
@@ -95,17 +94,15 @@ public class LicensingTests
     {
         using var env = new TestLicenseEnvironment();
         var license = new ProductLicense(Products.GitMcp, env);
-        var machineId = license.Check(false).MachineId;
-
         var garbage = license.Install("not a key at all");
         Assert.False(garbage.Ok);
         Assert.Equal("Not installed: this is not a licence key.", garbage.Message);
 
-        // Laid out as a version 3 machine key for gitmcp on this PC, signed by nobody.
+        // Laid out as a version 3 machine key for gitmcp, signed by nobody.
         var customer = Encoding.UTF8.GetBytes("Someone");
         var bytes = new List<byte> { 3, (byte)KeyKind.Machine, 0x50, 0x00, (byte)customer.Length };
         bytes.AddRange(customer);
-        bytes.AddRange(MachineIdBytes(machineId));
+        bytes.AddRange(new byte[10]);
         bytes.AddRange(new byte[] { 0, 0, 1, 0, (byte)Products.GitMcp.Id });
         bytes.AddRange(new byte[64]);
         var forged = Convert.ToBase64String([.. bytes]).TrimEnd('=').Replace('+', '-').Replace('/', '_');
@@ -115,15 +112,6 @@ public class LicensingTests
         Assert.False(result.Ok);
         Assert.StartsWith("Not installed: the key's signature does not verify", result.Message);
         Assert.False(Directory.Exists(env.DataDirs()[0]));
-    }
-
-    /// <summary>The ten bytes a Crockford Base32 Machine ID stands for.</summary>
-    private static byte[] MachineIdBytes(string machineId)
-    {
-        const string alphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
-        var value = machineId.Replace("-", "").Aggregate(System.Numerics.BigInteger.Zero, (v, c) => v * 32 + alphabet.IndexOf(c));
-        var bytes = value.ToByteArray(isUnsigned: true, isBigEndian: true);
-        return [.. new byte[10 - bytes.Length], .. bytes];
     }
 
     [Fact]
