@@ -229,6 +229,7 @@ public class RegistrarTests
         Assert.StartsWith("Unknown server \"obrenix\"", error);
         Assert.Empty(Registrar.Select("blendermcp", installed, out error));
         Assert.Equal("Blender bridge is not installed (or its install folder is unknown): install it first.", error);
+        Assert.Equal(1, Obrenix.McpRegister.Program.Main(["--register", "gitmcp", "gitmcp="]));
         Assert.Empty(Registrar.Select(" ; ", installed, out error));
         Assert.Equal("No server given.", error);
     }

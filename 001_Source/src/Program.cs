@@ -29,7 +29,7 @@ public static class Program
         foreach (string pair in folders)
         {
             int at = pair.IndexOf('=');
-            if (at > 0 && Products.Find(pair[..at]) is { } product)
+            if (at > 0 && at + 1 < pair.Length && Products.Find(pair[..at]) is { } product)
                 installed[product.Id] = Path.GetFullPath(pair[(at + 1)..]);
         }
 

@@ -18,7 +18,14 @@ var license = new ProductLicense(product);
 var gate = new LicenseGate(license);
 if (args.Length > 1)
 {
-    Console.WriteLine(license.Install(File.ReadAllText(args[1])).Message);
+    try
+    {
+        Console.WriteLine(license.Install(File.ReadAllText(args[1])).Message);
+    }
+    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+    {
+        Console.WriteLine("Not installed: " + ex.Message);
+    }
     gate.Invalidate();
 }
 var allowed = gate.IsAllowed(out var message);
