@@ -349,15 +349,15 @@ public static class JsonEdit
         if (obj.Members.Count > 0)
         {
             var last = obj.Members[^1];
-            string? lastIndent = LineIndent(utf8, obj.Members[0].NameStart);
-            if (lastIndent is null)
+            string? memberIndent = LineIndent(utf8, obj.Members[0].NameStart);
+            if (memberIndent is null)
             {
                 return Splice(utf8, last.ValueEnd, last.ValueEnd,
                     "," + keyJson + ":" + Value(value, null, "", nl));
             }
-            string unit = Unit(utf8, leading, lastIndent);
+            string unit = Unit(utf8, leading, memberIndent);
             return Splice(utf8, last.ValueEnd, last.ValueEnd,
-                "," + nl + lastIndent + keyJson + ": " + Value(value, lastIndent, unit, nl));
+                "," + nl + memberIndent + keyJson + ": " + Value(value, memberIndent, unit, nl));
         }
 
         if (Array.IndexOf(utf8, (byte)'\n') < 0)
