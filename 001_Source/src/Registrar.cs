@@ -177,7 +177,7 @@ public static class Registrar
         JsonObject recovered = file.Recovered ?? new JsonObject();
 
         List<string> servers = (JsonEdit.Servers(recovered)?.Select(p => p.Key) ?? []).ToList();
-        List<string> settings = recovered.Select(p => p.Key).Where(k => k != "mcpServers").ToList();
+        List<string> settings = recovered.Select(p => p.Key).Where(k => k != JsonEdit.ServersKey).ToList();
 
         string backup = ConfigWriter.Backup(path, env);
 
