@@ -36,7 +36,7 @@ sealed class VsSpec : ServerSpec
     {
         if (entry is not JsonObject obj) return false;
         var sb = new System.Text.StringBuilder();
-        if (obj["command"] is JsonValue v1 && v1.TryGetValue<string>(out var command))
+        if (obj["command"] is JsonValue value && value.TryGetValue<string>(out var command))
             sb.Append(command);
         foreach (var a in Args(obj)) sb.Append(' ').Append(a);
         var blob = sb.ToString();
